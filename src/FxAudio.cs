@@ -52,9 +52,11 @@ internal static class FxAudio {
 
     // Returns the voice so a loop can be ended again.
     internal static Voice Play(string clip, Vector3 at, float volume, float range, float pitch = 1f,
-        float delay = 0f, Transform follow = null, bool loop = false, bool muffled = false) {
+        float delay = 0f, Transform follow = null, bool loop = false, bool muffled = false, bool missable = false) {
         var c = FxAssets.Clip(clip);
         var v = Free();
+        // A missable sound takes only an idle voice and is skipped rather than cutting another off.
+        if (missable && v != null && v.Until > Time.time) v = null;
         if (c == null || v == null) return null;
         var src = v.Src;
         src.Stop(); src.clip = c; src.loop = loop; src.pitch = pitch;

@@ -92,3 +92,45 @@ internal sealed class Opening
     internal Vector3 ShipLocal;               //   where the present sits in the ship
     internal List<Enemies.Plan> Plans;        // the hostile spawns planned
 }
+
+// What the effects are told. Plain data, filled in by whoever raises the event.
+internal struct OpenedInfo
+{
+    internal PresentItem Item;
+    internal PresentKind Kind;
+    internal Outcome Outcome;
+    internal int LookSeed;
+    internal Vector3 Position;
+    internal Quaternion Rotation;
+    internal PlayerControllerB Opener;
+}
+
+internal struct RevealInfo
+{
+    internal PresentKind Kind;
+    internal Outcome Outcome;
+    internal int LookSeed;
+    internal Vector3 Position;
+    internal PlayerControllerB Opener;
+}
+
+internal struct WarningInfo
+{
+    internal int LookSeed;
+    internal Vector3 From, Toward;
+    internal float Seconds;
+}
+
+internal struct BuffInfo
+{
+    internal Outcome Buff;
+    internal PlayerControllerB Player;
+    internal float Seconds;
+}
+
+internal struct HazardInfo
+{
+    internal Outcome Hazard;
+    internal Vector3 Position;
+    internal float Seconds;
+}

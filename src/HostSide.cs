@@ -140,7 +140,7 @@ internal static class HostSide
 
         // If the opener can no longer be resolved, the present's own location flags are used.
         bool onShip = StartOfRound.Instance.inShipPhase || (pc != null ? pc.isInHangarShipRoom : p.isInShipRoom);
-        var ctx = new OutcomeHost.Opening
+        var ctx = new Opening
         {
             Kind    = p.Kind,
             Seed    = p.Seed,

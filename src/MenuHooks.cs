@@ -26,7 +26,8 @@ internal static class MenuHooks
         var kinds = (PresentKind[])System.Enum.GetValues(typeof(PresentKind));
         MenuApi.Choice(Tab, "Spawn present", kinds.Select(Catalog.Name).ToArray(), i => Debug.SpawnPresent(kinds[i]),
             true, true, Debug.Unavailable, null);
-        var outcomes = (Outcome[])System.Enum.GetValues(typeof(Outcome));
+        // Distinct: the value-band aliases (Loot, Coal) list S1 and P2 a second time.
+        var outcomes = ((Outcome[])System.Enum.GetValues(typeof(Outcome))).Distinct().ToArray();
         // Entry 0 is "off", so choice i maps to outcomes[i - 1].
         MenuApi.Choice(Tab, "Force next outcome", new[] { "off" }.Concat(outcomes.Select(o => o + " " + Lower(Settings.What(o)))).ToArray(),
             i => Debug.ForceOutcome(i == 0 ? (Outcome?)null : outcomes[i - 1]),

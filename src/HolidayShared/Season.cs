@@ -3,6 +3,9 @@ using System.Globalization;
 
 namespace HolidayShared;
 
+// Auto follows the date; On and Off force the season either way.
+internal enum ChristmasMode { Auto, On, Off }
+
 // Whether today is Christmas, a host setting both ways, and a test date.
 internal static class Season
 {

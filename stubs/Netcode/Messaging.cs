@@ -1,0 +1,43 @@
+// Stand-in for the network library (Unity.Netcode): named messages between peers.
+using System;
+using System.Collections.Generic;
+using Unity.Collections;
+using UnityEngine;
+
+namespace Unity.Netcode;
+
+// Every delivery is reliable and in order here: it all rides one TCP connection per peer.
+public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+public class CustomMessagingManager
+{
+    public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+    readonly NetworkManager _nm;
+    readonly Dictionary<string, HandleNamedMessageDelegate> _handlers = new();
+
+    internal CustomMessagingManager(NetworkManager nm) => _nm = nm;
+
+    public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
+    public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
+
+    public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
+        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
+        _nm.SendNamed(this, messageName, clientId, messageStream.ToArray());
+
+    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
+        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+    {
+        if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
+        byte[] payload = messageStream.ToArray();
+        foreach (ulong id in clientIds) _nm.SendNamed(this, messageName, id, payload);
+    }
+
+    // A name nobody registered is dropped, as the real library does.
+    internal void Handle(string name, ulong sender, byte[] payload)
+    {
+        if (!_handlers.TryGetValue(name, out var handler)) return;
+        try { handler(sender, new FastBufferReader(payload, Allocator.Temp)); }
+        catch (Exception e) { Debug.LogError($"Named message {name} from {sender}: {e}"); }
+    }
+}
