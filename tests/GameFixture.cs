@@ -1,9 +1,16 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using BepInEx.Configuration;
+using Presents;
+using Presents.Rules;
 using StandIn;
+using Unity.Netcode;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,6 +50,57 @@ public sealed class GameFixture : IDisposable
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
         l.Stop();
         return port;
+    }
+
+    // A known start for a test: every setting at its default, Christmas on, nothing forced, in
+    // orbit with empty hands and no items or enemies about.
+    public static void Reset()
+    {
+        foreach (var f in typeof(Settings).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+        {
+            var v = f.GetValue(null);
+            var entries = v is ConfigEntryBase e ? new[] { e } : v is ConfigEntryBase[] a ? a
+                : v is IDictionary d ? d.Values.Cast<ConfigEntryBase>() : Enumerable.Empty<ConfigEntryBase>();
+            foreach (var entry in entries) entry.BoxedValue = entry.DefaultValue;
+        }
+        Plugin.Xmas.Mode.Value = HolidayShared.ChristmasMode.On;
+        Plugin.Xmas.TestDate.Value = "";
+        Debug.ForcedOutcome = null;
+        Debug.ForcedEnemy = null;
+        Game.Release();
+        if (StartOfRound.Instance.shipHasLanded) Game.Leave();
+        HostSide.HostileToday = 0;
+        foreach (var n in NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values.ToList())
+            if (n != null && (n.GetComponent<GrabbableObject>() || n.GetComponent<EnemyAI>())) n.Despawn();
+        Game.Go("ship");
+        Engine.Run(0.1f);
+    }
+
+    // Lands on a moon (0 and 1 are moons, 2 the Company) from a known start.
+    public static void Land(int moon = 0)
+    {
+        Reset();
+        Game.Land(moon);
+        Engine.Run(0.1f);
+    }
+
+    // Spawns a present of that kind in front of the local player and picks it up.
+    public static PresentItem Hold(PresentKind kind)
+    {
+        var before = PresentItem.All.ToList();
+        Debug.SpawnPresent(kind);
+        Engine.Step();
+        var p = PresentItem.All.Except(before).Single();
+        Game.Grab(p.NetworkObjectId);
+        Assert.True(p.isHeld);
+        return p;
+    }
+
+    // Holds use for the hold time, then waits for the reveal and whatever it starts.
+    public static void Open(float after = 1.5f)
+    {
+        Game.Use(Options.HoldSeconds + 0.1f);
+        Engine.Run(after);
     }
 
     public void Dispose() => Game.Quit();
