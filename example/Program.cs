@@ -76,6 +76,7 @@ static class Program
             case "leave": return Game.Leave();
             case "wait": Engine.Run(F(a)); return null;
             case "look": return Game.Look();
+            case "scan": return Game.Scan();
             case "go": return Game.Go(a, w.Length > 3 ? F(w[2]) : null, w.Length > 3 ? F(w[3]) : null);
             case "grab": return Game.Grab(ulong.Parse(a));
             case "drop": return Game.Drop();

@@ -185,6 +185,20 @@ public static class Game
         return string.Join("\n", lines);
     }
 
+    /// <summary>The scan cards of the items within their scan range, nearest first.</summary>
+    public static string Scan()
+    {
+        string why = NotReady();
+        if (why != null) return why;
+        Vector3 at = Me.transform.position;
+        var cards = Object.FindObjectsOfType<ScanNodeProperties>()
+            .Where(n => n.GetComponentInParent<GrabbableObject>() is GrabbableObject g && g.IsSpawned && !g.deactivated && !(g.isHeld && g.isPocketed)
+                        && Vector3.Distance(at, n.transform.position) <= n.maxRange)
+            .OrderBy(n => Vector3.Distance(at, n.transform.position))
+            .Select(n => $"scan #{n.GetComponentInParent<GrabbableObject>().NetworkObjectId}: {n.headerText} | {n.subText.Replace("\n", " | ")}").ToList();
+        return cards.Count > 0 ? string.Join("\n", cards) : "nothing to scan";
+    }
+
     public static string Status()
     {
         if (Sor == null || Me == null) return "not in a lobby";
