@@ -1,6 +1,7 @@
 // Stand-in for the network library (Unity.Netcode): named messages between peers.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Unity.Collections;
 using UnityEngine;
 
@@ -21,6 +22,8 @@ public class CustomMessagingManager
     public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => _handlers[name] = callback;
     public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
+    // Not inlined, so a test can watch what is sent (tests/JoinTests.cs patches it).
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
         NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
         _nm.SendNamed(this, messageName, clientId, messageStream.ToArray());
