@@ -7,7 +7,7 @@ using UnityEngine.Audio;
 namespace UnityEngine;
 
 public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+public enum AudioSourceCurveType { CustomRolloff }
 
 public sealed class AudioClip : Object
 {
@@ -26,13 +26,6 @@ public sealed class AudioClip : Object
         Array.Copy(data, 0, _data, at, Math.Min(data.Length, _data.Length - at));
         return true;
     }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int at = offsetSamples * channels;
-        if (at < 0 || at > _data.Length) return false;
-        Array.Copy(_data, at, data, 0, Math.Min(data.Length, _data.Length - at));
-        return true;
-    }
 }
 
 public class AudioSource : Behaviour
@@ -43,14 +36,12 @@ public class AudioSource : Behaviour
     public AudioClip clip { get; set; }
     public bool loop { get; set; }
     public bool playOnAwake { get; set; } = true;
-    public bool mute { get; set; }
     public float volume { get; set; } = 1f;
     public float pitch { get; set; } = 1f;
     public float spatialBlend { get; set; }
     public float dopplerLevel { get; set; } = 1f;
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
-    public int priority { get; set; } = 128;
     public AudioRolloffMode rolloffMode { get; set; }
     public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
@@ -62,12 +53,6 @@ public class AudioSource : Behaviour
     public void Play() => Begin(0f);
     public void PlayDelayed(float delay) => Begin(Mathf.Max(0f, delay));
     public void Stop() { _on = false; _shotEnd = float.NegativeInfinity; }
-    public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-    {
-        if (clip == null) return;
-        _shotEnd = Mathf.Max(_shotEnd, Time.time + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
-        Report(clip);
-    }
     void Begin(float delay)
     {
         if (clip == null) { _on = false; return; }
@@ -79,17 +64,6 @@ public class AudioSource : Behaviour
     {
         if (Engine.Sounds) Engine.Say($"sound: {c.name} at {transform.position}");
     }
-    public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-    {
-        var g = new GameObject("One shot audio");
-        g.transform.position = position;
-        var s = g.AddComponent<AudioSource>();
-        s.clip = clip;
-        s.volume = volume;
-        s.spatialBlend = 1f;
-        s.Play();
-        Destroy(g, clip != null ? clip.length : 0f);
-    }
     public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
     public AnimationCurve GetCustomCurve(AudioSourceCurveType type)
         => _curves.TryGetValue(type, out var c) ? c : type == AudioSourceCurveType.CustomRolloff ? AnimationCurve.Linear(0, 1, 1, 0) : AnimationCurve.Constant(0, 1, 0);
@@ -98,5 +72,4 @@ public class AudioSource : Behaviour
 public class AudioLowPassFilter : Behaviour
 {
     public float cutoffFrequency { get; set; } = 5000f;
-    public float lowpassResonanceQ { get; set; } = 1f;
 }

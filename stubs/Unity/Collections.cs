@@ -1,4 +1,4 @@
 // Stand-in for the game engine's native collections (Unity.Collections): the allocator labels buffers take.
 namespace Unity.Collections;
 
-public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+public enum Allocator { Temp }

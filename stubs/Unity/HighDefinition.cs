@@ -1,14 +1,13 @@
 // Stand-in for the game engine's HD render pipeline (UnityEngine.Rendering.HighDefinition): light units and material checks.
 namespace UnityEngine.Rendering.HighDefinition;
 
-public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
+public enum LightUnit { Lumen }
 
 public class HDAdditionalLightData : MonoBehaviour
 {
     public float intensity { get; private set; } = 600f;
     public LightUnit lightUnit { get; set; } = LightUnit.Lumen;
     public void SetIntensity(float intensity, LightUnit unit) { this.intensity = intensity; lightUnit = unit; }
-    public void SetIntensity(float intensity) => this.intensity = intensity;
 }
 
 public static class HDMaterial

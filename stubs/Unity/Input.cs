@@ -13,9 +13,7 @@ public class PlayerInput : MonoBehaviour
 public class InputActionAsset : ScriptableObject
 {
     readonly List<InputActionMap> _maps = new();
-    public IReadOnlyList<InputActionMap> actionMaps => _maps;
     public InputActionMap AddActionMap(string name) { var m = new InputActionMap(name); _maps.Add(m); return m; }
-    public void AddActionMap(InputActionMap map) => _maps.Add(map);
     public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         => _maps.FirstOrDefault(m => Same(m.name, nameOrId)) ?? (throwIfNotFound ? throw new ArgumentException($"No action map '{nameOrId}'") : null);
     // "Action" or "Map/Action".
@@ -28,7 +26,6 @@ public class InputActionAsset : ScriptableObject
         if (found == null && throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}'");
         return found;
     }
-    public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
     internal static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 }
 
@@ -37,7 +34,6 @@ public sealed class InputActionMap
     readonly List<InputAction> _actions = new();
     public InputActionMap(string name = null) { this.name = name; }
     public string name { get; }
-    public IReadOnlyList<InputAction> actions => _actions;
     public InputAction AddAction(string name) { var a = new InputAction(name); _actions.Add(a); return a; }
     public InputAction FindAction(string nameOrId, bool throwIfNotFound = false)
         => _actions.FirstOrDefault(a => InputActionAsset.Same(a.name, nameOrId)) ?? (throwIfNotFound ? throw new ArgumentException($"No action '{nameOrId}'") : null);
@@ -49,8 +45,6 @@ public sealed class InputAction
     public InputAction(string name = null) { this.name = name; }
     public string name { get; }
     public bool enabled { get; private set; } = true;
-    public void Enable() => enabled = true;
-    public void Disable() => enabled = false;
     public event Action<CallbackContext> started, performed, canceled;
 
     // Stand-in only: what a player holding the button would make it. Pressing raises started and
@@ -63,19 +57,12 @@ public sealed class InputAction
             if (_pressed == value) return;
             _pressed = value;
             if (!enabled) return;
-            var c = new CallbackContext(this);
+            var c = new CallbackContext();
             if (value) { started?.Invoke(c); performed?.Invoke(c); }
             else canceled?.Invoke(c);
         }
     }
     public bool IsPressed() => enabled && _pressed;
 
-    public readonly struct CallbackContext
-    {
-        public CallbackContext(InputAction action) { this.action = action; }
-        public InputAction action { get; }
-        public bool performed => action != null && action._pressed;
-        public bool canceled => action != null && !action._pressed;
-        public bool ReadValueAsButton() => action != null && action._pressed;
-    }
+    public readonly struct CallbackContext { }
 }

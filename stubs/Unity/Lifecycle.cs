@@ -12,19 +12,15 @@ public static class Time
 {
     static double _time, _unscaled;
     public static float time => (float)_time;
-    public static float timeSinceLevelLoad => (float)_time;
     public static float unscaledTime => (float)_unscaled;
     // Game time, not the wall clock, so both peers and the tests agree on it.
     public static float realtimeSinceStartup => (float)_unscaled;
     public static float deltaTime { get; private set; } = Loop.Dt;
-    public static float unscaledDeltaTime { get; private set; } = Loop.Dt;
-    public static float fixedDeltaTime { get; set; } = Loop.Dt;
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
     internal static void Advance(float dt)
     {
         frameCount++;
-        unscaledDeltaTime = dt;
         deltaTime = dt * timeScale;
         _time += deltaTime;
         _unscaled += dt;
@@ -32,45 +28,12 @@ public static class Time
 }
 
 public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float Seconds;
-    public WaitForSeconds(float seconds) { Seconds = seconds; }
-}
-// Checked once a frame; the engine resumes the routine once keepWaiting turns false.
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public void Reset() { }
-}
-public sealed class WaitUntil : CustomYieldInstruction
-{
-    readonly Func<bool> _p;
-    public WaitUntil(Func<bool> predicate) { _p = predicate; }
-    public override bool keepWaiting => !_p();
-}
-public sealed class WaitWhile : CustomYieldInstruction
-{
-    readonly Func<bool> _p;
-    public WaitWhile(Func<bool> predicate) { _p = predicate; }
-    public override bool keepWaiting => _p();
-}
-public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-{
-    readonly float _until;
-    public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
-    public override bool keepWaiting => Time.realtimeSinceStartup < _until - 1e-4f;
-}
 public sealed class Coroutine : YieldInstruction
 {
     internal MonoBehaviour Owner;
-    internal IEnumerator First;
     internal readonly Stack<IEnumerator> Stack = new();
     internal object Wait;
     internal int Frame;
-    internal float Until;
     internal bool Done;
 }
 
@@ -256,7 +219,7 @@ internal static class Loop
             Debug.LogError($"Coroutine couldn't be started because the game object '{b.name}' is inactive!");
             return null;
         }
-        var c = new Coroutine { Owner = b, First = e };
+        var c = new Coroutine { Owner = b };
         c.Stack.Push(e);
         Routines.Add(c);
         Advance(c);
@@ -282,7 +245,6 @@ internal static class Loop
             if (y is IEnumerator inner) { c.Stack.Push(inner); continue; }
             c.Wait = y;
             c.Frame = Frame;
-            if (y is WaitForSeconds w) c.Until = Time.time + w.Seconds;
             return;
         }
     }
@@ -294,7 +256,6 @@ internal static class Loop
         bool ready = c.Wait switch
         {
             Coroutine other => other.Done,
-            WaitForSeconds _ => Time.time >= c.Until - 1e-4f,
             _ => Frame > c.Frame,
         };
         if (ready) Advance(c);

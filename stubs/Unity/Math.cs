@@ -10,25 +10,11 @@ public struct Vector2
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
-    public static Vector2 up => new(0, 1);
-    public static Vector2 right => new(1, 0);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public Vector2 normalized { get { var m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
     public override bool Equals(object o) => o is Vector2 v && x.Equals(v.x) && y.Equals(v.y);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
@@ -38,12 +24,10 @@ public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0; }
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
-    public static Vector3 left => new(-1, 0, 0);
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 forward => new(0, 0, 1);
     public static Vector3 back => new(0, 0, -1);
@@ -55,8 +39,6 @@ public struct Vector3
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
     public Vector3 normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
-    public void Set(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
 
     public static Vector3 Normalize(Vector3 v) { var m = v.magnitude; return m > 1e-5f ? v / m : zero; }
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -70,15 +52,6 @@ public struct Vector3
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => a + (b - a) * t;
-    public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-    {
-        var d = target - current;
-        var m = d.magnitude;
-        return m <= maxDistanceDelta || m == 0f ? target : current + d / m * maxDistanceDelta;
-    }
-    public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
-    public static Vector3 Project(Vector3 v, Vector3 n) { var s = Dot(n, n); return s < 1e-15f ? zero : n * (Dot(v, n) / s); }
-    public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y), Mathf.Max(a.z, b.z));
 
@@ -113,8 +86,6 @@ public struct Quaternion
         var t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public override bool Equals(object o) => o is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
@@ -186,22 +157,6 @@ public struct Quaternion
         s = Mathf.Sqrt(1 + m22 - m00 - m11) * 2;
         return new Quaternion((m02 + m20) / s, (m12 + m21) / s, s / 4, (m10 - m01) / s);
     }
-    public static Quaternion FromToRotation(Vector3 from, Vector3 to)
-    {
-        var axis = Vector3.Cross(from, to);
-        var angle = Vector3.Angle(from, to);
-        if (axis.sqrMagnitude < 1e-12f)
-        {
-            if (angle < 90f) return identity;
-            axis = Vector3.Cross(from, Mathf.Abs(from.x) < 0.9f ? Vector3.right : Vector3.up);
-        }
-        return AngleAxis(angle, axis);
-    }
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        var d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : Mathf.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
     {
@@ -211,11 +166,6 @@ public struct Quaternion
         var th = Mathf.Acos(d);
         var s = Mathf.Sin(th);
         return Mix(a, b, Mathf.Sin((1 - t) * th) / s, Mathf.Sin(t * th) / s);
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return Mix(a, b, 1 - t, Dot(a, b) < 0 ? -t : t).normalized;
     }
     static Quaternion Mix(Quaternion a, Quaternion b, float ka, float kb)
         => new(a.x * ka + b.x * kb, a.y * ka + b.y * kb, a.z * ka + b.z * kb, a.w * ka + b.w * kb);
@@ -227,18 +177,7 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
-    public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0);
-    public static Color blue => new(0, 0, 1);
-    public static Color yellow => new(1, 0.92156863f, 0.015686275f);
-    public static Color gray => new(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
-    public static Color clear => new(0, 0, 0, 0);
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
-    public static Color operator *(float d, Color c) => c * d;
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
-    public static Color operator /(Color c, float d) => new(c.r / d, c.g / d, c.b / d, c.a / d);
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
     public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
@@ -254,8 +193,6 @@ public struct Color32
     public byte r, g, b, a;
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public static implicit operator Color32(Color c) => new(B(c.r), B(c.g), B(c.b), B(c.a));
-    static byte B(float v) => (byte)Mathf.Round(Mathf.Clamp01(v) * 255f);
     public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
@@ -274,13 +211,6 @@ public struct Bounds
         return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
     }
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Intersects(Bounds b)
-    {
-        Vector3 a0 = min, a1 = max, b0 = b.min, b1 = b.max;
-        return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
-    }
-    public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
@@ -288,22 +218,17 @@ public static class Mathf
 {
     public const float PI = 3.14159265f;
     public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
     public const float Deg2Rad = PI / 180f;
     public const float Rad2Deg = 180f / PI;
-    public static readonly float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
     public static float Asin(float f) => (float)Math.Asin(f);
     public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan(float f) => (float)Math.Atan(f);
     public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
     public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Exp(float p) => (float)Math.Exp(p);
-    public static float Log(float f) => (float)Math.Log(f);
     public static float Abs(float f) => Math.Abs(f);
     public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
@@ -311,11 +236,7 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     // Halves go to the even neighbour, as in the engine.
     public static int RoundToInt(float f) => (int)Math.Round(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -323,14 +244,8 @@ public static class Mathf
     public static float Clamp01(float v) => v < 0f ? 0f : v > 1f ? 1f : v;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float MoveTowards(float current, float target, float maxDelta)
         => Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-    public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
-    public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Abs(t - length); }
-    public static float DeltaAngle(float current, float target) { var d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 
     // Gradient noise on a lattice: smooth, 0.5 at every lattice point, kept in 0..1.
     static readonly int[] P = Perm();
@@ -389,30 +304,5 @@ public static class Random
         if (maxExclusive > minInclusive) return (int)(minInclusive + Next() % (uint)((long)maxExclusive - minInclusive));
         if (maxExclusive < minInclusive) return (int)(minInclusive - Next() % (uint)((long)minInclusive - maxExclusive));
         return minInclusive;
-    }
-    public static Vector3 insideUnitSphere
-    {
-        get
-        {
-            while (true)
-            {
-                var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                if (v.sqrMagnitude <= 1f) return v;
-            }
-        }
-    }
-    public static Vector3 onUnitSphere
-    {
-        get
-        {
-            while (true) { var v = insideUnitSphere; if (v.sqrMagnitude > 1e-4f) return v.normalized; }
-        }
-    }
-    public static Vector2 insideUnitCircle
-    {
-        get
-        {
-            while (true) { var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); if (v.sqrMagnitude <= 1f) return v; }
-        }
     }
 }

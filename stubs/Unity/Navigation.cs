@@ -1,27 +1,21 @@
 // Stand-in for the game engine (UnityEngine.AI): the walkable surface is the top of the box colliders.
 namespace UnityEngine.AI;
 
-public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+public enum NavMeshPathStatus { PathComplete, PathInvalid }
 
 public struct NavMeshHit
 {
     public Vector3 position { get; set; }
-    public Vector3 normal { get; set; }
-    public float distance { get; set; }
-    public int mask { get; set; }
-    public bool hit { get; set; }
 }
 
 public sealed class NavMeshPath
 {
     public Vector3[] corners { get; internal set; } = new Vector3[0];
     public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-    public void ClearCorners() { corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
 }
 
 public static class NavMesh
 {
-    public const int AllAreas = -1;
     // How far above the point the downward cast starts, so a point resting on a floor finds it.
     const float Lift = 0.5f;
 
@@ -33,11 +27,11 @@ public static class NavMesh
             var d = Vector3.Distance(r.point, sourcePosition);
             if (d <= maxDistance)
             {
-                hit = new NavMeshHit { position = r.point, normal = r.normal, distance = d, mask = areaMask, hit = true };
+                hit = new NavMeshHit { position = r.point };
                 return true;
             }
         }
-        hit = new NavMeshHit { position = new Vector3(Mathf.Infinity, Mathf.Infinity, Mathf.Infinity), distance = Mathf.Infinity };
+        hit = new NavMeshHit { position = new Vector3(Mathf.Infinity, Mathf.Infinity, Mathf.Infinity) };
         return false;
     }
 

@@ -6,11 +6,10 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { None = 0, HideAndDontSave = 61 }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-[AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
 
 // AddComponent adds the listed components first when they are missing.
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
@@ -43,7 +42,6 @@ public class Object
         get => this is Component c ? c._go?._name ?? "" : _name;
         set { if (this is Component c) { if (c._go != null) c._go._name = value; } else _name = value; }
     }
-    public int GetInstanceID() => _id;
     public override string ToString() => $"{name} ({GetType().FullName})";
     // Copies made by Instantiate fix up engine state that is not a plain field copy.
     internal virtual void Cloned(Object source) { }
@@ -61,7 +59,6 @@ public class Object
     public override int GetHashCode() => _id;
 
     public static T Instantiate<T>(T original) where T : Object => (T)Loop.Clone(original, null, true, false, default, default);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         => (T)Loop.Clone(original, parent, worldPositionStays, false, default, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -119,7 +116,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => _t;
-    public GameObject gameObject => this;
     public bool activeSelf => _self;
     public bool activeInHierarchy => _live && !_dead;
     public void SetActive(bool value)
@@ -128,7 +124,6 @@ public sealed class GameObject : Object
         _self = value;
         Loop.Refresh(this);
     }
-    public bool CompareTag(string tag) => this.tag == tag;
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type)
@@ -167,7 +162,6 @@ public sealed class GameObject : Object
     public Component GetComponent(Type type) => _comps.FirstOrDefault(c => !c._dead && type.IsInstanceOfType(c));
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>() => _comps.Where(c => !c._dead).OfType<T>().ToArray();
-    public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
     // Depth first, this object first; inactive objects only when asked.
     IEnumerable<GameObject> Below(bool includeInactive)
@@ -184,28 +178,12 @@ public sealed class GameObject : Object
     }
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Below(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-    public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
     public T GetComponentInParent<T>(bool includeInactive = false)
     {
         for (var t = _t; !(t is null); t = t._parent)
             if (includeInactive || t._go.activeInHierarchy) { var c = t._go.GetComponent<T>(); if (c != null) return c; }
         return default;
     }
-
-    public static GameObject Find(string name)
-    {
-        var path = name.Split('/');
-        foreach (var o in Live)
-            if (o is GameObject g && g.activeInHierarchy && g._name == path[0] && (path.Length == 1 || g._t._parent is null))
-            {
-                var t = path.Length == 1 ? g._t : g._t.Find(string.Join("/", path.Skip(1)));
-                if (t != null && t._go.activeInHierarchy) return t._go;
-            }
-        return null;
-    }
-    public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-    public static GameObject[] FindGameObjectsWithTag(string tag) => Live.OfType<GameObject>().Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
     public static GameObject CreatePrimitive(PrimitiveType type)
     {
@@ -230,17 +208,11 @@ public class Component : Object
     [NonSerialized] internal bool _awoken;
     public GameObject gameObject => _go;
     public Transform transform => _go?._t;
-    public string tag { get => _go.tag; set => _go.tag = value; }
-    public bool CompareTag(string tag) => _go.tag == tag;
     public T GetComponent<T>() => _go.GetComponent<T>();
-    public Component GetComponent(Type type) => _go.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
-    public T[] GetComponents<T>() => _go.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
     public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
     public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _go.GetComponentsInChildren(includeInactive, results);
-    public void GetComponentsInChildren<T>(List<T> results) => _go.GetComponentsInChildren(false, results);
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     // Engine components that act on their own when woken (playOnAwake).
     internal virtual void EngineAwake() { }
@@ -254,7 +226,6 @@ public class Behaviour : Component
         get => _enabled;
         set { if (_enabled == value) return; _enabled = value; Loop.EnabledChanged(this); }
     }
-    public bool isActiveAndEnabled => _enabled && _go != null && _go.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -262,12 +233,9 @@ public class MonoBehaviour : Behaviour
     // _on: OnEnable ran and OnDisable has not: the behaviour is active and enabled.
     [NonSerialized] internal bool _on, _started;
     public Coroutine StartCoroutine(IEnumerator routine) => Loop.StartCoroutine(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in Loop.Routines) if (c.Owner == this && c.First == routine) c.Done = true; }
-    public void StopAllCoroutines() { foreach (var c in Loop.Routines) if (c.Owner == this) c.Done = true; }
 }
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Vector3 _lp;
     internal Quaternion _lr = Quaternion.identity;
@@ -279,7 +247,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _lp; set => _lp = value; }
     public Quaternion localRotation { get => _lr; set => _lr = value; }
     public Vector3 localScale { get => _ls; set => _ls = value; }
-    public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => _parent is null ? _lp : _parent.TransformPoint(_lp);
@@ -293,8 +260,6 @@ public class Transform : Component, IEnumerable
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => _parent is null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
     // Exact for any nesting: each level applies scale, then rotation, then translation.
     public Vector3 TransformPoint(Vector3 p)
@@ -307,33 +272,18 @@ public class Transform : Component, IEnumerable
         var l = _parent is null ? p : _parent.InverseTransformPoint(p);
         return Unscale(Quaternion.Inverse(_lr) * (l - _lp), _ls);
     }
-    public Vector3 TransformVector(Vector3 v)
-    {
-        var w = _lr * Vector3.Scale(_ls, v);
-        return _parent is null ? w : _parent.TransformVector(w);
-    }
     public Vector3 InverseTransformVector(Vector3 v)
     {
         var l = _parent is null ? v : _parent.InverseTransformVector(v);
         return Unscale(Quaternion.Inverse(_lr) * l, _ls);
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     internal static Vector3 Unscale(Vector3 v, Vector3 s)
         => new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
-    public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-    public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-    public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-    public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-    {
-        var d = worldPosition - position;
-        if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-    }
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
-    public Transform root => _parent is null ? this : _parent.root;
     public int childCount => _kids.Count;
     public Transform GetChild(int index) => _kids[index];
     public bool IsChildOf(Transform parent)
@@ -352,7 +302,6 @@ public class Transform : Component, IEnumerable
         }
         return t;
     }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (ReferenceEquals(p, _parent) || (!(p is null) && p.IsChildOf(this))) return;
@@ -369,7 +318,6 @@ public class Transform : Component, IEnumerable
         }
         Loop.Refresh(_go);
     }
-    public IEnumerator GetEnumerator() => _kids.ToArray().GetEnumerator();
 }
 
 public class RectTransform : Transform
@@ -399,17 +347,13 @@ public class AssetBundle : Object
     public bool isStreamedSceneAssetBundle { get; private set; }
     // No bundle format is readable here: every load fails, as with a corrupt bundle.
     public static AssetBundle LoadFromMemory(byte[] binary) => null;
-    public static AssetBundle LoadFromFile(string path) => null;
     public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.Where(b => b).ToArray();
     public bool Contains(string name) => _assets.ContainsKey(name);
     public T LoadAsset<T>(string name) where T : Object => _assets.TryGetValue(name, out var o) ? o as T : null;
-    public Object LoadAsset(string name, Type type) => _assets.TryGetValue(name, out var o) && type.IsInstanceOfType(o) ? o : null;
-    public void Unload(bool unloadAllLoadedObjects) { Loaded.Remove(this); Loop.Kill(this); }
 }
 
 public static class Debug
 {
-    public static void Log(object message) => Write("Info", message);
     public static void LogWarning(object message) => Write("Warning", message);
     public static void LogError(object message) => Write("Error", message);
     public static void LogException(Exception exception) => Write("Error", exception);

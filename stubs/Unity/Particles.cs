@@ -6,15 +6,15 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine;
 
 public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-public enum ParticleSystemSimulationSpace { Local, World, Custom }
-public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-public enum ParticleSystemAnimationMode { Grid, Sprites }
+public enum ParticleSystemSimulationSpace { Local, World }
+public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
+public enum ParticleSystemAnimationMode { Grid }
 public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-public enum ParticleSystemAnimationRowMode { Custom, Random, MeshIndex }
-public enum ParticleSystemNoiseQuality { Low, Medium, High }
-public enum ParticleSystemCollisionType { Planes, World }
-public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+public enum ParticleSystemAnimationRowMode { Custom, Random }
+public enum ParticleSystemNoiseQuality { Low, High }
+public enum ParticleSystemCollisionType { Planes }
+public enum ParticleSystemRenderMode { Billboard, Mesh }
+public enum ParticleSystemRenderSpace { View, World }
 
 public struct Keyframe
 {
@@ -30,20 +30,7 @@ public struct Keyframe
 public class AnimationCurve
 {
     Keyframe[] _k;
-    public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; }
-    public Keyframe[] keys
-    {
-        get => (Keyframe[])_k.Clone();
-        set { _k = (Keyframe[])value.Clone(); Array.Sort(_k, (a, b) => a.time.CompareTo(b.time)); }
-    }
-    public int length => _k.Length;
-    public Keyframe this[int index] => _k[index];
-    public int AddKey(float time, float value)
-    {
-        keys = Append(new Keyframe(time, value));
-        return Array.FindIndex(_k, k => k.time == time);
-    }
-    Keyframe[] Append(Keyframe k) { var a = new Keyframe[_k.Length + 1]; _k.CopyTo(a, 0); a[_k.Length] = k; return a; }
+    public AnimationCurve(params Keyframe[] keys) { _k = (Keyframe[])(keys ?? new Keyframe[0]).Clone(); Array.Sort(_k, (a, b) => a.time.CompareTo(b.time)); }
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
     {
         var s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
@@ -89,9 +76,6 @@ public sealed class ParticleSystem : Component
     public NoiseModule noise => new(this);
     public CollisionModule collision => new(this);
 
-    public bool isPlaying => _playing;
-    public bool isStopped => !_playing && particleCount == 0;
-    public bool isEmitting => _playing && emission.enabled;
     public int particleCount
     {
         get { _ends.RemoveAll(t => t <= Time.time); return _ends.Count; }
@@ -112,7 +96,6 @@ public sealed class ParticleSystem : Component
         }
     }
     public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s._ends.Clear(); }
-    public void Emit(int count) => Add(count, main.startLifetime.Evaluate(0f));
     public void Emit(EmitParams emitParams, int count) => Add(count, emitParams._lifeSet ? emitParams.startLifetime : main.startLifetime.Evaluate(0f));
     // New particles beyond maxParticles are dropped.
     void Add(int count, float life)
@@ -129,7 +112,6 @@ public sealed class ParticleSystem : Component
         public Vector3 velocity { get; set; }
         public float startSize { get; set; }
         public float startLifetime { get => _life; set { _life = value; _lifeSet = true; } }
-        public Color32 startColor { get; set; }
         public uint randomSeed { get; set; }
         public float rotation { get; set; }
         public float angularVelocity { get; set; }
@@ -142,16 +124,12 @@ public sealed class ParticleSystem : Component
         public ParticleSystemCurveMode mode { get; set; }
         public float constantMin { get; set; }
         public float constantMax { get; set; }
-        public float constant { get => constantMax; set => constantMax = value; }
         public float curveMultiplier { get; set; }
         public AnimationCurve curveMin { get; set; }
         public AnimationCurve curveMax { get; set; }
-        public AnimationCurve curve { get => curveMax; set => curveMax = value; }
         public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
         public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
         public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-        public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this()
-        { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
         public static implicit operator MinMaxCurve(float constant) => new(constant);
         public float Evaluate(float time, float lerpFactor = 0.5f) => mode switch
         {
@@ -178,13 +156,10 @@ public sealed class ParticleSystem : Component
         internal MainModule(ParticleSystem ps) { s = new Store(ps, "main."); }
         public bool loop { get => s.Get(true); set => s.Set(value); }
         public bool playOnAwake { get => s.Get(true); set => s.Set(value); }
-        public float duration { get => s.Get(5f); set => s.Set(value); }
         public int maxParticles { get => s.Get(1000); set => s.Set(value); }
         public ParticleSystemSimulationSpace simulationSpace { get => s.Get(ParticleSystemSimulationSpace.Local); set => s.Set(value); }
         public MinMaxCurve gravityModifier { get => s.Get(new MinMaxCurve(0f)); set => s.Set(value); }
         public MinMaxCurve startLifetime { get => s.Get(new MinMaxCurve(5f)); set => s.Set(value); }
-        public MinMaxCurve startSpeed { get => s.Get(new MinMaxCurve(5f)); set => s.Set(value); }
-        public MinMaxCurve startSize { get => s.Get(new MinMaxCurve(1f)); set => s.Set(value); }
         public bool startRotation3D { get => s.Get(false); set => s.Set(value); }
     }
 
@@ -193,7 +168,6 @@ public sealed class ParticleSystem : Component
         readonly Store s;
         internal EmissionModule(ParticleSystem ps) { s = new Store(ps, "emission."); }
         public bool enabled { get => s.Get(true); set => s.Set(value); }
-        public MinMaxCurve rateOverTime { get => s.Get(new MinMaxCurve(10f)); set => s.Set(value); }
     }
 
     public struct ShapeModule
@@ -258,7 +232,6 @@ public sealed class ParticleSystem : Component
         public MinMaxCurve dampen { get => s.Get(new MinMaxCurve(0f)); set => s.Set(value); }
         public float radiusScale { get => s.Get(1f); set => s.Set(value); }
         public void SetPlane(int index, Transform transform) => s.Set(transform, "plane" + index);
-        public Transform GetPlane(int index) => s.Get<Transform>(null, "plane" + index);
     }
 }
 
@@ -268,13 +241,5 @@ public sealed class ParticleSystemRenderer : Renderer
     public ParticleSystemRenderMode renderMode { get; set; }
     public ParticleSystemRenderSpace alignment { get; set; }
     public bool enableGPUInstancing { get; set; } = true;
-    public Mesh mesh { get => _meshes.Length > 0 ? _meshes[0] : null; set => _meshes = new[] { value }; }
-    public int meshCount => _meshes.Length;
     public void SetMeshes(Mesh[] meshes, int size) { _meshes = new Mesh[size]; Array.Copy(meshes, _meshes, size); }
-    public int GetMeshes(Mesh[] meshes)
-    {
-        int n = Math.Min(meshes.Length, _meshes.Length);
-        Array.Copy(_meshes, meshes, n);
-        return n;
-    }
 }

@@ -1,54 +1,15 @@
 // Stand-in for the game engine (UnityEngine): colliders, layers and ray casts against box colliders.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-[Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-
-public struct Ray
-{
-    public Vector3 origin { get; set; }
-    public Vector3 direction { get; set; }
-    public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-    public Vector3 GetPoint(float distance) => origin + direction * distance;
-}
 
 public struct RaycastHit
 {
     public Vector3 point { get; set; }
     public Vector3 normal { get; set; }
     public float distance { get; set; }
-    public Collider collider { get; internal set; }
-    public Transform transform => collider != null ? collider.transform : null;
-}
-
-public struct LayerMask
-{
-    public int value { get; set; }
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new() { value = v };
-    static readonly string[] Names = new string[32];
-    static LayerMask()
-    {
-        Names[0] = "Default"; Names[1] = "TransparentFX"; Names[2] = "Ignore Raycast"; Names[4] = "Water"; Names[5] = "UI";
-    }
-    // A name not seen before takes the next free user layer (8 and up) and keeps it for the run.
-    public static int NameToLayer(string layerName)
-    {
-        int i = Array.IndexOf(Names, layerName);
-        if (i >= 0 || string.IsNullOrEmpty(layerName)) return i;
-        for (i = 8; i < 32; i++) if (Names[i] == null) { Names[i] = layerName; return i; }
-        return -1;
-    }
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-    public static int GetMask(params string[] layerNames)
-    {
-        int m = 0;
-        foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-        return m;
-    }
 }
 
 public class Collider : Component
@@ -130,15 +91,7 @@ public class CharacterController : Collider
     public Vector3 center { get; set; }
     public float radius { get; set; } = 0.5f;
     public float height { get; set; } = 2f;
-    public Vector3 velocity { get; private set; }
     public override Bounds bounds => Around(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
-    // Moves without collision; grounding is whatever the game sets.
-    public CollisionFlags Move(Vector3 motion)
-    {
-        transform.position += motion;
-        velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
-        return CollisionFlags.None;
-    }
 }
 
 public static class Physics
@@ -153,8 +106,6 @@ public static class Physics
         => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out _);
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Cast(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction, out hitInfo);
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -178,7 +129,7 @@ public static class Physics
             if (!b.Hit(origin, dir, max, out var dist, out var n)) continue;
             max = dist;
             found = true;
-            hit = new RaycastHit { point = origin + dir * dist, normal = n, distance = dist, collider = b };
+            hit = new RaycastHit { point = origin + dir * dist, normal = n, distance = dist };
         }
         return found;
     }

@@ -1,4 +1,4 @@
 // Stand-in for the game engine (UnityEngine.Rendering): shadow settings of renderers.
 namespace UnityEngine.Rendering;
 
-public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+public enum ShadowCastingMode { Off, On }
