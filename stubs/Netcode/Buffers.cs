@@ -54,7 +54,7 @@ public struct FastBufferWriter : IDisposable
     public void Dispose() { if (_b != null) _b.Data = null; }
 }
 
-public struct FastBufferReader : IDisposable
+public struct FastBufferReader
 {
     sealed class Buf { internal byte[] Data; internal int Pos; }
     readonly Buf _b;
@@ -96,6 +96,4 @@ public struct FastBufferReader : IDisposable
         ReadValueSafe(out int n);
         s = n < 0 ? null : Encoding.UTF8.GetString(ReadBytes(n));
     }
-
-    public void Dispose() { if (_b != null) _b.Data = null; }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Unity.Netcode;
 
 // Every delivery is reliable and in order here: it all rides one TCP connection per peer.
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { ReliableSequenced }
 
 public class CustomMessagingManager
 {

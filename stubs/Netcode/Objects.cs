@@ -82,10 +82,7 @@ public abstract class NetworkBehaviour : MonoBehaviour
 
     public NetworkManager NetworkManager => NetworkManager.Singleton;
     public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-    public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
     public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
     public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
     public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
 
@@ -106,9 +103,6 @@ public struct NetworkObjectReference
         NetworkObjectId = networkObject.NetworkObjectId;
     }
 
-    public NetworkObjectReference(GameObject gameObject)
-        : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : null) { }
-
     public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
     {
         var nm = networkManager != null ? networkManager : NetworkManager.Singleton;
@@ -119,7 +113,6 @@ public struct NetworkObjectReference
     }
 
     public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new(networkObject);
-    public static implicit operator NetworkObjectReference(GameObject gameObject) => new(gameObject);
 }
 
 public class NetworkSpawnManager
