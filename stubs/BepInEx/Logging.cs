@@ -4,7 +4,7 @@ using System;
 namespace BepInEx.Logging;
 
 [Flags]
-public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
 public class ManualLogSource
 {
@@ -13,10 +13,7 @@ public class ManualLogSource
 
     // Through the engine's Say, so tests see the log as a player's console would.
     public void Log(LogLevel level, object data) => StandIn.Engine.Say($"[{level}: {SourceName}] {data}");
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }

@@ -15,12 +15,10 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var v) ? v : new Version(0, 0);
         }
     }
 
@@ -28,13 +26,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -43,11 +35,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
+    public class PluginInfo { }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -95,11 +83,11 @@ namespace StandIn
             foreach (var type in types)
             {
                 var meta = type.GetCustomAttribute<BepInPlugin>();
-                var info = Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
+                Chainloader.PluginInfos[meta.GUID] = new PluginInfo();
                 var go = new GameObject(meta.Name);
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 // One plugin failing to start leaves the others loaded, as the loader does.
-                try { info.Instance = (BaseUnityPlugin)go.AddComponent(type); }
+                try { go.AddComponent(type); }
                 catch (Exception e) { new ManualLogSource("BepInEx").LogError($"{meta.Name} failed to load: {e}"); }
             }
         }
