@@ -114,7 +114,6 @@ public static class Game
         var rm = RoundManager.Instance;
         var moon = Sor.levels[level];
         Sor.currentLevel = rm.currentLevel = moon;
-        Sor.currentLevelID = level;
         Sor.randomMapSeed = UnityEngine.Random.Range(1, 100000000);
         // A new moon: fresh scrap spots, power on, nothing collected yet.
         foreach (var s in Object.FindObjectsOfType<RandomScrapSpawn>()) s.spawnUsed = false;

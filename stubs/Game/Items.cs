@@ -7,7 +7,7 @@ using StandIn;
 using Unity.Netcode;
 using UnityEngine;
 
-public class ItemGroup : ScriptableObject { public string itemSpawnTypeName; }
+public class ItemGroup : ScriptableObject { }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new List<Item>(); }
 
@@ -33,13 +33,11 @@ public class Item : ScriptableObject
 public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText, subText;
-    public int scrapValue, nodeType, maxRange = 13, minRange = 1;
-    public bool requiresLineOfSight = true;
+    public int scrapValue, nodeType, maxRange = 13;
 }
 
 public class RandomScrapSpawn : MonoBehaviour
 {
-    public ItemGroup spawnableItems;
     public float itemSpawnRange;
     public bool spawnUsed, spawnedItemsCopyPosition;
 }

@@ -5,7 +5,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Small, Big }
 
 public class QuickMenuManager : MonoBehaviour { public bool isMenuOpen; }
 
@@ -52,7 +52,6 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;
-        public string playerUsername;
         public bool isPlayerControlled, isPlayerDead;
         public int health = 100;
         public bool isInsideFactory, isInElevator, isInHangarShipRoom;
@@ -63,7 +62,7 @@ namespace GameNetcodeStuff
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public int currentItemSlot;
         public GrabbableObject currentlyHeldObjectServer;
-        public bool isHoldingObject, equippedUsableItemQE, activatingItem, isSprinting;
+        public bool equippedUsableItemQE, activatingItem, isSprinting;
         public float sprintMeter = 1f;
         public Vector3 externalForceAutoFade;
         public bool criticallyInjured, bleedingHeavily;

@@ -26,12 +26,12 @@ public class GameNetworkManager : MonoBehaviour
 public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
 
 [Serializable]
-public class SpawnableEnemyWithRarity { public EnemyType enemyType; public int rarity; }
+public class SpawnableEnemyWithRarity { public EnemyType enemyType; }
 
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName, sceneName;
-    public int levelID, minScrap, maxScrap;
+    public int minScrap, maxScrap;
     public bool spawnEnemiesAndScrap = true;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
@@ -50,12 +50,11 @@ public class EnemyType : ScriptableObject
 public class EnemyAI : NetworkBehaviour
 {
     public EnemyType enemyType;
-    public bool isEnemyDead, isOutside;
+    public bool isEnemyDead;
 
     public override void OnNetworkSpawn()
     {
         base.OnNetworkSpawn();
-        isOutside = transform.position.y > GameWorld.InsideBelow;
         RoundManager.Instance?.SpawnedEnemies.Add(this);
         Engine.Say($"enemy {enemyType.enemyName} #{NetworkObjectId} at {GameWorld.Fmt(transform.position)}");
     }
@@ -112,7 +111,7 @@ public class StartOfRound : NetworkBehaviour
     public AllItemsList allItemsList;
     public SelectableLevel[] levels;
     public SelectableLevel currentLevel;
-    public int randomMapSeed, currentLevelID;
+    public int randomMapSeed;
     public bool shipHasLanded, inShipPhase = true, shipIsLeaving, hangarDoorsClosed;
     public Transform elevatorTransform;
     public Collider shipBounds;

@@ -430,7 +430,6 @@ public static class GameSync
     static void Hold(PlayerControllerB p, GrabbableObject g)
     {
         p.currentlyHeldObjectServer = g;
-        p.isHoldingObject = g != null;
         p.equippedUsableItemQE = false;
         p.activatingItem = false;
         g?.EquipItem();
@@ -444,7 +443,7 @@ public static class GameSync
         g.playerHeldBy = null;
         if (p == null) return;
         for (int i = 0; i < p.ItemSlots.Length; i++) if (p.ItemSlots[i] == g) p.ItemSlots[i] = null;
-        if (p.currentlyHeldObjectServer == g) { p.currentlyHeldObjectServer = null; p.isHoldingObject = false; p.equippedUsableItemQE = false; p.activatingItem = false; }
+        if (p.currentlyHeldObjectServer == g) { p.currentlyHeldObjectServer = null; p.equippedUsableItemQE = false; p.activatingItem = false; }
     }
 
     /// <summary>A held item goes away: gone from the hand here at once, despawned by the host.</summary>

@@ -84,7 +84,6 @@ public static class GameWorld
         Object.DontDestroyOnLoad(_prefabs);
         Items = ScriptableObject.CreateInstance<AllItemsList>();
         var group = ScriptableObject.CreateInstance<ItemGroup>();
-        group.itemSpawnTypeName = "General";
 
         for (int i = 0; i < ItemTable.Length; i++)
         {
@@ -166,7 +165,6 @@ public static class GameWorld
             var cc = root.AddComponent<CharacterController>();
             var pc = root.AddComponent<PlayerControllerB>();
             pc.playerClientId = (ulong)slot;
-            pc.playerUsername = "Player #" + slot;
             pc.thisController = cc;
             pc.quickMenuManager = root.AddComponent<QuickMenuManager>();
             var cam = new GameObject("MainCamera");
@@ -186,32 +184,31 @@ public static class GameWorld
 
         Levels = new[]
         {
-            Level(0, "41 Experimentation", "Level1Experimentation", 8, 12,
+            Level("41 Experimentation", "Level1Experimentation", 8, 12,
                 new[] { ("Big bolt", 40), ("Metal sheet", 30), ("Large axle", 15), ("Brass bell", 20), ("Rubber Ducky", 10), ("Gift", 4) },
                 new[] { "Centipede", "Hoarding bug", "Crawler", "Flowerman", "Blob", "Puffer", "Bunker Spider", "Spring" },
                 new[] { "MouthDog", "Baboon hawk" }),
-            Level(1, "85 Rend", "Level5Rend", 12, 18,
+            Level("85 Rend", "Level5Rend", 12, 18,
                 new[] { ("Gold bar", 8), ("Toy robot", 30), ("Cash register", 12), ("Brass bell", 30), ("V-type engine", 15), ("Steering wheel", 20), ("Gift", 6) },
                 new[] { "Jester", "Masked", "Nutcracker", "Butler", "Spring", "Hoarding bug", "Centipede" },
                 new[] { "ForestGiant", "MouthDog", "Feiopar" }),
-            Level(3, "71 Gordion", "CompanyBuilding", 0, 0, new (string, int)[0], new string[0], new string[0]),
+            Level("71 Gordion", "CompanyBuilding", 0, 0, new (string, int)[0], new string[0], new string[0]),
         };
         Levels[2].spawnEnemiesAndScrap = false;
     }
 
-    static SelectableLevel Level(int id, string planet, string scene, int min, int max, (string item, int rarity)[] scrap, string[] inside, string[] outside)
+    static SelectableLevel Level(string planet, string scene, int min, int max, (string item, int rarity)[] scrap, string[] inside, string[] outside)
     {
         var l = ScriptableObject.CreateInstance<SelectableLevel>();
         l.name = scene.Replace("Level", "") + "Level";
-        l.levelID = id;
         l.PlanetName = planet;
         l.sceneName = scene;
         l.minScrap = min;
         l.maxScrap = max;
         foreach (var (item, rarity) in scrap) l.spawnableScrap.Add(new SpawnableItemWithRarity { spawnableItem = Find(item), rarity = rarity });
         EnemyType T(string n) => EnemyTypes.First(t => t.enemyName == n);
-        foreach (var n in inside) l.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = T(n), rarity = 20 });
-        foreach (var n in outside) l.OutsideEnemies.Add(new SpawnableEnemyWithRarity { enemyType = T(n), rarity = 20 });
+        foreach (var n in inside) l.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = T(n) });
+        foreach (var n in outside) l.OutsideEnemies.Add(new SpawnableEnemyWithRarity { enemyType = T(n) });
         return l;
     }
 
