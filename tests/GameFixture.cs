@@ -68,6 +68,8 @@ public sealed class GameFixture : IDisposable
         Debug.ForcedOutcome = null;
         Debug.ForcedEnemy = null;
         Game.Release();
+        // A fuse lit by an earlier test goes off now, not in the middle of this one.
+        Engine.Run(3.2f);
         if (StartOfRound.Instance.shipHasLanded) Game.Leave();
         HostSide.HostileToday = 0;
         foreach (var n in NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values.ToList())

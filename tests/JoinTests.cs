@@ -145,9 +145,14 @@ public class JoinTests
             // Opening: the hold runs on the host, progress shows on both, the loot lands on the client with its value.
             Debug.ForcedOutcome = Outcome.H2;
             Engine.Sounds = true;
+            // Who holds it, as the host's own progress sound starts: read then, since the hold may be over by the time the client's line is read.
+            int opener = -1;
+            Action<string> heard = l => { if (l.Contains("musicbox") && opener < 0) opener = box.Opener; };
+            Engine.Said += heard;
             c.Send("sounds on", "wait 1.6", "use 1.3");
             c.Wait(10, "sound: Presents.Plain.musicbox");
-            Assert.Equal(1, box.Opener);
+            Engine.Said -= heard;
+            Assert.Equal(1, opener);
             Assert.Contains("sound: Presents.Plain.musicbox", said());
             var loot = Regex.Match(c.Wait(10, "sound: Presents.Plain.growl", "spawned "), @"#(\d+) \$(\d+)");
             var item = NetworkManager.Singleton.SpawnManager.SpawnedObjects[ulong.Parse(loot.Groups[1].Value)].GetComponent<GrabbableObject>();
