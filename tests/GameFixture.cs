@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Process = System.Diagnostics.Process;
+using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -106,6 +108,62 @@ public sealed class GameFixture : IDisposable
     }
 
     public void Dispose() => Game.Quit();
+}
+
+// The example as a separate process, fed commands while the shared game steps; its lines are read as they come.
+public sealed class ExampleProcess : IDisposable
+{
+    readonly Process _p;
+    readonly List<string> _lines = new();
+    int _next;
+
+    public ExampleProcess(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll") }.Concat(args)) info.ArgumentList.Add(a);
+        _p = new Process { StartInfo = info };
+        _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+        _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add("stderr: " + e.Data); };
+        _p.Start();
+        _p.BeginOutputReadLine();
+        _p.BeginErrorReadLine();
+    }
+
+    public string Out { get { lock (_lines) return string.Join("\n", _lines); } }
+
+    public void Send(params string[] commands)
+    {
+        foreach (var c in commands) _p.StandardInput.WriteLine(c);
+        _p.StandardInput.Flush();
+    }
+
+    // Steps the shared game until the process has said a line containing each text, in order; returns the last such line.
+    public string Wait(float seconds, params string[] texts)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        string found = null;
+        foreach (var text in texts)
+            for (found = null; found == null; )
+            {
+                lock (_lines)
+                    while (found == null && _next < _lines.Count)
+                        if (_lines[_next++].Contains(text)) found = _lines[_next - 1];
+                if (found != null) break;
+                if (DateTime.UtcNow > until || _p.HasExited)
+                    lock (_lines) Assert.Fail($"the example never said \"{text}\"; it said:\n" + string.Join("\n", _lines));
+                Engine.Run(0.02f);
+            }
+        return found;
+    }
+
+    public void Dispose()
+    {
+        try { _p.StandardInput.WriteLine("quit"); } catch (IOException) { }
+        for (var end = DateTime.UtcNow.AddSeconds(10); !_p.HasExited && DateTime.UtcNow < end;) Engine.Run(0.02f);
+        if (!_p.HasExited) _p.Kill(true);
+        _p.Dispose();
+        Engine.Run(0.2f);
+    }
 }
 
 [CollectionDefinition("game")]

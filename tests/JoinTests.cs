@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -37,58 +36,6 @@ public class JoinTests
         }
     }
 
-    // The example as a second process joined to the test's host: commands go to its input, its lines are read as they come.
-    sealed class Client : IDisposable
-    {
-        readonly Process _p;
-        readonly List<string> _lines = new();
-        int _next;
-
-        public Client(int port, string dir)
-        {
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Example.dll"), "join", "--port", port.ToString(), "--dir", dir })
-                info.ArgumentList.Add(a);
-            _p = new Process { StartInfo = info };
-            _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-            _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add("stderr: " + e.Data); };
-            _p.Start();
-            _p.BeginOutputReadLine();
-            _p.BeginErrorReadLine();
-        }
-
-        public void Send(params string[] commands)
-        {
-            foreach (var c in commands) _p.StandardInput.WriteLine(c);
-            _p.StandardInput.Flush();
-        }
-
-        // Steps the host until the client has said a line containing each text, in order; returns the last such line.
-        public string Wait(float seconds, params string[] texts)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            string found = null;
-            foreach (var text in texts)
-                for (found = null; found == null; )
-                {
-                    lock (_lines)
-                        while (found == null && _next < _lines.Count)
-                            if (_lines[_next++].Contains(text)) found = _lines[_next - 1];
-                    if (found != null) break;
-                    if (DateTime.UtcNow > until || _p.HasExited)
-                        lock (_lines) Assert.Fail($"the client never said \"{text}\"; it said:\n" + string.Join("\n", _lines));
-                    Engine.Run(0.02f);
-                }
-            return found;
-        }
-
-        public void Dispose()
-        {
-            try { if (!_p.HasExited) _p.Kill(true); _p.WaitForExit(5000); }
-            finally { _p.Dispose(); }
-        }
-    }
-
     static PresentItem Spawn(PresentKind kind)
     {
         Debug.SpawnPresent(kind);
@@ -110,7 +57,7 @@ public class JoinTests
         var dir = Path.Combine(_game.Dir, "client");
         try
         {
-            using var c = new Client(_game.Port, dir);
+            using var c = new ExampleProcess("join", "--port", _game.Port.ToString(), "--dir", dir);
             // Christmas: the client asks and takes the host's word; the ship sync gives it the look, never the seed.
             c.Wait(30, "joined port", "Christmas on, the host's word");
             Assert.Contains((shipBox.NetworkObjectId, shipBox.LookSeed), ShipData);

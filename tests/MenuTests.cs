@@ -1,6 +1,4 @@
 using System;
-using Process = System.Diagnostics.Process;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -201,12 +199,13 @@ public class MenuTests
     public void On_a_client_the_host_rows_and_the_Christmas_rows_say_the_host_decides()
     {
         GameFixture.Reset();
-        using var client = new Example($"join --port {_game.Port} --dir \"{Dir()}\"");
-        client.Wait("joined port");
-        client.Send("menu 2 Parcel", "the host decides");
-        client.Send("menu 0 On", "the host decides");
-        client.Send("menu 1 24 Dec", "the host decides");
-        client.Send("menu 6", "the host decides");
+        using var client = new ExampleProcess("join", "--port", _game.Port.ToString(), "--dir", Dir());
+        client.Wait(20, "joined port");
+        foreach (var row in new[] { "menu 2 Parcel", "menu 0 On", "menu 1 24 Dec", "menu 6" })
+        {
+            client.Send(row);
+            client.Wait(20, "the host decides");
+        }
         Assert.DoesNotContain("spawned", client.Out);
     }
 
@@ -294,58 +293,20 @@ public class MenuTests
             cfg.Append($"[{Catalog.Of(k).Key}]\nWeight = {(k == PresentKind.GoldHatbox ? 1 : 0)}\n");
         File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "prirovan.naughtyornice.cfg"), cfg.ToString());
 
-        using var host = new Example($"host --port {GameFixture.FreePort()} --dir \"{dir}\" --no-menu");
-        host.Wait("hosting on port");
-        host.Send("menu 0", "no row 0");
-        host.Send("land 0", "landed on");
+        using var host = new ExampleProcess("host", "--port", GameFixture.FreePort().ToString(), "--dir", dir, "--no-menu");
+        host.Wait(20, "hosting on port");
+        host.Send("menu 0");
+        host.Wait(20, "no row 0");
+        host.Send("land 0");
+        host.Wait(20, "landed on");
         Assert.Matches(@"(\d+) of \1 presents placed \(GoldHatbox(, GoldHatbox)*\)", host.Out);
         string id = Regex.Match(host.Out, @"spawned Gold Hatbox #(\d+)").Groups[1].Value;
-        host.Send("grab " + id, "holding Gold Hatbox #" + id);
+        host.Send("grab " + id);
+        host.Wait(20, "holding Gold Hatbox #" + id);
         // One second of hold, from the file, opens it: the default two would not.
-        host.Send("use 1.2", "released use after");
-        host.Send("wait 0.5", "\n");
-        host.Send("status", "hand: ");
-        Assert.StartsWith("hand: empty;", host.Out.Split('\n').Last(l => l.StartsWith("hand: ")));
-    }
-
-    // The example as a separate process, fed commands one at a time while the shared game steps.
-    sealed class Example : IDisposable
-    {
-        readonly Process _p;
-        readonly StringBuilder _out = new();
-
-        public Example(string args)
-        {
-            _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" {args}")
-            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
-            _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_out) _out.Append(e.Data).Append('\n'); };
-            _p.BeginOutputReadLine();
-        }
-
-        public string Out { get { lock (_out) return _out.ToString(); } }
-
-        public void Send(string line, string until)
-        {
-            int from = Out.Length;
-            _p.StandardInput.WriteLine(line);
-            Wait(until, from);
-        }
-
-        // Waits up to 20 s for the pattern in what was printed since from.
-        public void Wait(string pattern, int from = 0)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!Regex.IsMatch(Out.Substring(from), pattern) && DateTime.UtcNow < end && !_p.HasExited) Engine.Run(0.02f);
-            Assert.True(Regex.IsMatch(Out.Substring(from), pattern), $"no /{pattern}/ in:\n{Out}");
-        }
-
-        public void Dispose()
-        {
-            try { _p.StandardInput.WriteLine("quit"); } catch (IOException) { }
-            for (var end = DateTime.UtcNow.AddSeconds(10); !_p.HasExited && DateTime.UtcNow < end;) Engine.Run(0.02f);
-            if (!_p.HasExited) _p.Kill(true);
-            _p.Dispose();
-            Engine.Run(0.2f);
-        }
+        host.Send("use 1.2");
+        host.Wait(20, "released use after");
+        host.Send("wait 0.5", "status");
+        Assert.StartsWith("hand: empty;", host.Wait(20, "hand: "));
     }
 }
