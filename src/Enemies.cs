@@ -27,8 +27,8 @@ internal static class Enemies
     // The vanilla names that can come out of a present.
     internal static string[] Names() => Inside.Concat(Outside).ToArray();
 
-    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-    static string[] Split(string list) => (list ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+    internal static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    internal static string[] Split(string list) => (list ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
 
     static Dictionary<string, EnemyType> Known()
     {

@@ -90,12 +90,12 @@ internal static class Settings
     // Reads the file again; each changed entry reaches Options through its SettingChanged.
     internal static void Reload() => _config.Reload();
 
-    internal static string[] Names(string list) =>
-        (list ?? "").Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+    // Read as Enemies reads the lists, so the menu counts what play uses.
+    internal static string[] Names(string list) => Enemies.Split(list);
 
     // Either name counts, ignoring case, as Enemies matches enemyName and the asset name.
     internal static bool Blocked(string name, string asset) =>
-        Names(Blocklist.Value).Any(b => Same(b, name) || Same(b, asset));
+        Names(Blocklist.Value).Any(b => Enemies.Same(b, name) || Enemies.Same(b, asset));
 
     internal static void SetBlocked(string name, string asset, bool blocked)
     {
@@ -104,11 +104,9 @@ internal static class Settings
             list.Add(name);
         else if (!blocked)
             // Both names go, or an entry under the asset name would keep it blocked.
-            list.RemoveAll(b => Same(b, name) || Same(b, asset));
+            list.RemoveAll(b => Enemies.Same(b, name) || Enemies.Same(b, asset));
         Blocklist.Value = string.Join(", ", list);
     }
-
-    static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// What an outcome does, for the menu and the config. MenuHooks.Lower lowers the first
