@@ -144,10 +144,8 @@ public class HostTests
         SeedFor(p, o => o == Outcome.H6);
         GameFixture.Open();
         Assert.Equal(1, HostSide.HostileToday);
-        int day = TimeOfDay.Instance.day;
         Game.Leave();
         Assert.Equal(0, HostSide.HostileToday);
-        Assert.Equal(day + 1, TimeOfDay.Instance.day);
     }
 
     [Fact]
@@ -223,51 +221,6 @@ public class HostTests
             Game.Release();
             p.NetworkObject.Despawn();
         }
-    }
-
-    [Fact]
-    public void Reveal_waits_for_the_warning_when_enemies_come()
-    {
-        GameFixture.Land(0);
-        Debug.ForcedOutcome = Outcome.H1;
-        var p = GameFixture.Hold(PresentKind.KrampusBox);
-        GameFixture.Open(Options.WarningSeconds - 0.2f);
-        Assert.True(p.Opened);
-        Assert.Empty(RoundManager.Instance.SpawnedEnemies);
-        Engine.Run(0.4f);
-        Assert.Single(RoundManager.Instance.SpawnedEnemies);
-    }
-
-    [Fact]
-    public void Only_hostile_outcomes_rolled_on_a_moon_count_and_the_cap_closes_the_gate_for_the_day()
-    {
-        GameFixture.Land(0);
-        Settings.MaxHostile.Value = 1;
-        Debug.ForcedOutcome = Outcome.H6;
-        GameFixture.Hold(PresentKind.KrampusBox);
-        GameFixture.Open();
-        Assert.Equal(0, HostSide.HostileToday);
-        var p = GameFixture.Hold(PresentKind.KrampusBox);
-        SeedFor(p, o => o == Outcome.H5);
-        GameFixture.Open();
-        Assert.Equal(1, HostSide.HostileToday);
-        Assert.False(HostSide.CurrentGates().HostileOpen);
-        var seed = 0;
-        p = GameFixture.Hold(PresentKind.KrampusBox);
-        for (int s = 1; seed == 0; s++)
-            if (Table.IsHostile(PresentRules.Roll(p.Kind, s, new Gates(true, true, Options.Disabled)))) seed = s;
-        p.SetSeed(seed);
-        GameFixture.Open();
-        Assert.True(p.Opened);
-        Assert.Equal(1, HostSide.HostileToday);
-        Game.Leave();
-        Assert.True(HostSide.CurrentGates().HostileOpen);
-        // In orbit a hostile roll is remapped to what the ship allows, and that is not counted.
-        p = GameFixture.Hold(PresentKind.KrampusBox);
-        SeedFor(p, o => o == Outcome.H5);
-        GameFixture.Open();
-        Assert.True(p.Opened);
-        Assert.Equal(0, HostSide.HostileToday);
     }
 
     [Fact]

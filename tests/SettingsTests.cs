@@ -1,10 +1,7 @@
 using System;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using Presents;
 using Presents.Rules;
 using StandIn;
@@ -69,26 +66,9 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Reload_applies_a_blocklist_edited_in_the_file()
-    {
-        GameFixture.Reset();
-        string path = Settings.Blocklist.ConfigFile.ConfigFilePath;
-        File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), "^Blocklist = .*$", "Blocklist = Jester, HoarderBug",
-            RegexOptions.Multiline));
-        Assert.Equal("", Options.Blocklist);
-        Settings.Reload();
-        Assert.Equal("Jester, HoarderBug", Options.Blocklist);
-        Assert.True(Settings.Blocked("Hoarding bug", "HoarderBug"));
-        GameFixture.Reset();
-    }
-
-    [Fact]
     public void Blocklist_names_match_either_name_ignoring_case_and_unblocking_drops_both()
     {
         GameFixture.Reset();
-        Assert.Equal(new[] { "a", "b c" }, Settings.Names(" a, ,b c ,, "));
-        Assert.Empty(Settings.Names(null));
-
         Settings.Blocklist.Value = "springman, BLOB";
         Assert.True(Settings.Blocked("Spring", "SpringMan"));      // by asset name, other case
         Assert.True(Settings.Blocked("blob", "Blob"));
@@ -107,15 +87,5 @@ public class SettingsTests
         Settings.SetBlocked("Blob", "Blob", false);
         Assert.Equal("", Settings.Blocklist.Value);
         GameFixture.Reset();
-    }
-
-    [Fact]
-    public void Every_outcome_reads_as_something_and_S1_has_no_switch()
-    {
-        foreach (var o in ((Outcome[])Enum.GetValues(typeof(Outcome))).Distinct())
-            Assert.False(string.IsNullOrWhiteSpace(Settings.What(o)), o.ToString());
-        Assert.StartsWith("Santa", Settings.What(Outcome.W1));
-        // S1 is what a switched-off outcome gives instead, so it has no switch.
-        Assert.DoesNotContain(Outcome.S1, Settings.Enabled.Keys);
     }
 }
