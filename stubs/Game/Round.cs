@@ -92,17 +92,13 @@ public static class Landmine
 public class TimeOfDay : MonoBehaviour
 {
     public static TimeOfDay Instance;
-    public int daysUntilDeadline = 3, day;
+    public int day;
 
     void Awake() => Instance = this;
     void OnDestroy() { if (Instance == this) Instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDayChanged()
-    {
-        day++;
-        daysUntilDeadline = daysUntilDeadline > 0 ? daysUntilDeadline - 1 : 3;
-    }
+    public void OnDayChanged() => day++;
 }
 
 public class StartOfRound : NetworkBehaviour

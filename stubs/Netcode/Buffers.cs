@@ -20,8 +20,6 @@ public struct FastBufferWriter : IDisposable
     }
 
     Buf B => _b?.Data != null ? _b : throw new ObjectDisposedException(nameof(FastBufferWriter));
-    public int Position => B.Pos;
-    public int Length => B.Pos;
 
     internal void WriteBytes(ReadOnlySpan<byte> src)
     {

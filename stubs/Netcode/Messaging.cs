@@ -28,14 +28,6 @@ public class CustomMessagingManager
         NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
         _nm.SendNamed(this, messageName, clientId, messageStream.ToArray());
 
-    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-    {
-        if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-        byte[] payload = messageStream.ToArray();
-        foreach (ulong id in clientIds) _nm.SendNamed(this, messageName, id, payload);
-    }
-
     // A name nobody registered is dropped, as the real library does.
     internal void Handle(string name, ulong sender, byte[] payload)
     {

@@ -39,8 +39,6 @@ public class NetworkManager : MonoBehaviour
     [NonSerialized] NetworkConfig _config;
 
     public bool IsServer => _listening && _host;
-    public bool IsHost => IsServer;
-    public bool IsClient => _listening;
     public bool IsListening => _listening;
     public bool IsConnectedClient => _listening && (_host || _ready);
     public ulong LocalClientId => _localId;

@@ -8,7 +8,7 @@ namespace Unity.Netcode;
 public class NetworkObject : MonoBehaviour
 {
     // Prefab identity shared by every peer; set on the prefab (by reflection) and copied into its instances.
-    [SerializeField] uint GlobalObjectIdHash;
+    uint GlobalObjectIdHash;
     internal uint PrefabHash => GlobalObjectIdHash;
 
     // Spawn state is per instance: [NonSerialized] keeps Object.Instantiate from copying it off a prefab.

@@ -32,7 +32,7 @@ public class AudioSource : Behaviour
 {
     [NonSerialized] readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new();
     [NonSerialized] bool _on;
-    [NonSerialized] float _end, _shotEnd = float.NegativeInfinity;
+    [NonSerialized] float _end;
     public AudioClip clip { get; set; }
     public bool loop { get; set; }
     public bool playOnAwake { get; set; } = true;
@@ -49,10 +49,10 @@ public class AudioSource : Behaviour
     internal override void Cloned(Object source) { foreach (var kv in ((AudioSource)source)._curves) _curves[kv.Key] = kv.Value; }
 
     // A clip plays for its length over the pitch; a loop until it is stopped.
-    public bool isPlaying => _on && clip != null && (loop || Time.time < _end) || Time.time < _shotEnd;
+    public bool isPlaying => _on && clip != null && (loop || Time.time < _end);
     public void Play() => Begin(0f);
     public void PlayDelayed(float delay) => Begin(Mathf.Max(0f, delay));
-    public void Stop() { _on = false; _shotEnd = float.NegativeInfinity; }
+    public void Stop() => _on = false;
     void Begin(float delay)
     {
         if (clip == null) { _on = false; return; }

@@ -11,7 +11,7 @@ public static class Engine
 
     // Set by the network stand-in while another process is connected.
     public static bool Paced;
-    // When on, AudioSource.Play/PlayOneShot/PlayDelayed report "sound: <clip> at (x, y, z)".
+    // When on, AudioSource.Play/PlayDelayed report "sound: <clip> at (x, y, z)".
     public static bool Sounds;
     public static event Action<string> Said;
 

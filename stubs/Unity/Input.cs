@@ -44,7 +44,6 @@ public sealed class InputAction
     bool _pressed;
     public InputAction(string name = null) { this.name = name; }
     public string name { get; }
-    public bool enabled { get; private set; } = true;
     public event Action<CallbackContext> started, performed, canceled;
 
     // Stand-in only: what a player holding the button would make it. Pressing raises started and
@@ -56,13 +55,12 @@ public sealed class InputAction
         {
             if (_pressed == value) return;
             _pressed = value;
-            if (!enabled) return;
             var c = new CallbackContext();
             if (value) { started?.Invoke(c); performed?.Invoke(c); }
             else canceled?.Invoke(c);
         }
     }
-    public bool IsPressed() => enabled && _pressed;
+    public bool IsPressed() => _pressed;
 
     public readonly struct CallbackContext { }
 }

@@ -9,8 +9,6 @@ namespace UnityEngine;
 public enum HideFlags { None = 0, HideAndDontSave = 61 }
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-[AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-
 // AddComponent adds the listed components first when they are missing.
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
 public sealed class RequireComponent : Attribute
@@ -98,7 +96,6 @@ public sealed class GameObject : Object
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] components)
     {
         _name = name;
