@@ -142,7 +142,7 @@ public static class Debug
         int converted = 0, heldOff = 0;
         foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
         {
-            if (!Ours(g.itemProperties) || !g.IsSpawned || g.deactivated)
+            if (!(g is PresentItem) || !g.IsSpawned || g.deactivated)
                 continue;
             if (!(g.isInShipRoom || g.isInElevator))
                 continue;
@@ -171,7 +171,7 @@ public static class Debug
                + (heldOff > 0 ? "; put down the " + heldOff + " being held first" : "");
     }
 
-    // Whether an Item is one of our presents.
+    // Whether an Item is one of ours: a present, coal or socks.
     internal static bool Ours(Item item)
     {
         // Definitions without an Item never match, so a null item is never counted as ours.
