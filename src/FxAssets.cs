@@ -119,8 +119,8 @@ internal static class FxAssets {
         m.SetColor("_UnlitColor", tint);
         m.SetTexture("_UnlitColorMap", Sheet);
         // sample only the requested rows of the sheet
-        m.SetTextureScale("_UnlitColorMap", new Vector2(1f, rows / 8f));
-        m.SetTextureOffset("_UnlitColorMap", new Vector2(0f, 1f - (row + rows) / 8f));
+        m.SetTextureScale("_UnlitColorMap", new Vector2(1f, rows / (float)Cells));
+        m.SetTextureOffset("_UnlitColorMap", new Vector2(0f, 1f - (row + rows) / (float)Cells));
         // A validation failure is only logged; the material is still returned as set.
         try { UnityEngine.Rendering.HighDefinition.HDMaterial.ValidateMaterial(m); }
         catch (System.Exception e) { Plugin.V($"{name}: {e.Message}"); }

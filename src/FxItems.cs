@@ -127,7 +127,7 @@ internal static class FxItems
 	{
 		var r = Get(p);
 		if (r == null) return;
-		r.ShakeUntil = Time.time + 1.5f;
+		r.ShakeUntil = Time.time + PresentItem.ShakeSeconds;
 		// Any hint other than Jingle, Thud or Rattle gets the growl.
 		string voice = hint == ShakeHint.Jingle ? "shake_jingle"
 			: hint == ShakeHint.Thud ? "shake_thud"
@@ -361,7 +361,7 @@ internal static class FxItems
 		{
 			position = r.Model.TransformPoint(lp), velocity = Vector3.zero,
 			startSize = scale, startLifetime = life,
-			rotation = FxRand.Any.Range(-20f, IdleRange), randomSeed = FxRand.Any.Next()
+			rotation = FxRand.Any.Range(-20f, 20f), randomSeed = FxRand.Any.Next()
 		};
 		_glints.Emit(e, 1);
 	}

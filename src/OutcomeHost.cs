@@ -193,7 +193,7 @@ namespace Presents {
                     OutcomeNet.BroadcastList(outside.Count, outside.Sum(g => g.scrapValue));
                     break;
                 case Outcome.H4:
-                    OutcomeNet.BroadcastHazard(Outcome.H4, o.Position, 3f);
+                    OutcomeNet.BroadcastHazard(Outcome.H4, o.Position, FuseSeconds);
                     break;
                 case Outcome.H5:
                     LightsOut(o);
