@@ -146,10 +146,9 @@ internal static class Enemies
             // A path is never shorter than the straight line, so far nodes are skipped before any
             // path search. The 8 m margin allows for the spot landing away from its node.
             if (Vector3.Distance(node.transform.position, o.Position) > max + 8) continue;
-            var hit = new NavMeshHit();
             // The spot jitters up to 4 m per axis, then snaps within 5 m using the enemy's size
             // mask.
-            if (!NavMesh.SamplePosition(node.transform.position + new Vector3(UnityEngine.Random.Range(-4f, 4f), 0, UnityEngine.Random.Range(-4f, 4f)), out hit, 5f, mask)) continue;
+            if (!NavMesh.SamplePosition(node.transform.position + new Vector3(UnityEngine.Random.Range(-4f, 4f), 0, UnityEngine.Random.Range(-4f, 4f)), out var hit, 5f, mask)) continue;
             var at = hit.position;
             // Spots planned in this opening stay at least 4 m apart.
             if (others.Any(p => Vector3.Distance(p.At, at) < 4)) continue;

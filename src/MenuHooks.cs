@@ -148,7 +148,7 @@ internal static class MenuHooks
     /// When read is given, the shown state comes from it rather than from the config entry.
     /// </summary>
     static void Switch(string label, ConfigEntry<bool> entry, bool host, string note, Func<bool> read = null) =>
-        MenuApi.Toggle(Tab, label, read ?? ((() => entry.Value)), v => { entry.Value = v; return label + (v ? ": on" : ": off"); },
+        MenuApi.Toggle(Tab, label, read ?? (() => entry.Value), v => { entry.Value = v; return label + (v ? ": on" : ": off"); },
             host, false, null, note);
 
     /// <summary>

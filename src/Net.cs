@@ -305,32 +305,26 @@ internal static class Net
     {
         ulong id = p.NetworkObjectId;
         byte h = (byte)hint;
-        int pl = player;
-        ToClients(MHint, 16, w => { w.WriteValueSafe(id); w.WriteValueSafe(pl); w.WriteValueSafe(h); });
+        ToClients(MHint, 16, w => { w.WriteValueSafe(id); w.WriteValueSafe(player); w.WriteValueSafe(h); });
         // ToClients skips the host, so the host applies the hint here itself.
-        p.ApplyHint(pl, hint);
+        p.ApplyHint(player, hint);
     }
 
     internal static void BroadcastOpening(PresentItem p, int player, bool on)
     {
         ulong id = p.NetworkObjectId;
-        int pl = player;
-        bool o = on;
-        ToClients(MOpening, 16, w => { w.WriteValueSafe(id); w.WriteValueSafe(pl); w.WriteValueSafe(o); });
-        p.ApplyOpening(pl, o, 0f);
+        ToClients(MOpening, 16, w => { w.WriteValueSafe(id); w.WriteValueSafe(player); w.WriteValueSafe(on); });
+        p.ApplyOpening(player, on, 0f);
     }
 
     internal static void BroadcastResult(PresentItem p, Outcome outcome, Vector3 at, Quaternion rot, int player)
     {
         ulong id = p.NetworkObjectId;
         byte oc = (byte)outcome;
-        Vector3 ap = at;
-        Quaternion r = rot;
-        int pl = player;
         ToClients(MResult, 48, w =>
         {
             // 8 + 1 + 12 + 16 + 4 = 41 bytes. The order must match the MResult reader.
-            w.WriteValueSafe(id); w.WriteValueSafe(oc); w.WriteValueSafe(ap); w.WriteValueSafe(r); w.WriteValueSafe(pl);
+            w.WriteValueSafe(id); w.WriteValueSafe(oc); w.WriteValueSafe(at); w.WriteValueSafe(rot); w.WriteValueSafe(player);
         });
         p.ApplyOpened(outcome, at, rot, Player(player));
     }
