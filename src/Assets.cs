@@ -61,7 +61,7 @@ internal static class Assets
             cols.Add(m);
         }
         _colours = cols.ToArray();
-        Plugin.V($"Art bundle loaded, {_colours.Length} colourways.");
+        Plugin.Verbose($"Art bundle loaded, {_colours.Length} colourways.");
     }
 
     internal static Sprite Icon(ItemDef def) =>

@@ -222,6 +222,6 @@ internal static class Enemies
         else rm.currentEnemyPower += plan.Type.PowerLevel;
         plan.Type.numberSpawned++;
         plan.Type.hasSpawnedAtLeastOne = true;
-        Plugin.V($"{plan.Type.enemyName} out of a present at {plan.At}.");
+        Plugin.Verbose($"{plan.Type.enemyName} out of a present at {plan.At}.");
     }
 }

@@ -64,7 +64,7 @@ internal static class FxAssets {
         get {
             if (_sheet != null) return _sheet;
             _sheet = Load<Texture2D>(SheetName);
-            if (_sheet == null) { Plugin.V("No effect sheet in the bundle: plain shapes."); _sheet = PlainSheet(); }
+            if (_sheet == null) { Plugin.Verbose("No effect sheet in the bundle: plain shapes."); _sheet = PlainSheet(); }
             // Clamp keeps cells on the sheet's border from sampling texels of the opposite edge.
             _sheet.wrapMode = TextureWrapMode.Clamp;
             return _sheet;
@@ -123,7 +123,7 @@ internal static class FxAssets {
         m.SetTextureOffset("_UnlitColorMap", new Vector2(0f, 1f - (row + rows) / (float)Cells));
         // A validation failure is only logged; the material is still returned as set.
         try { UnityEngine.Rendering.HighDefinition.HDMaterial.ValidateMaterial(m); }
-        catch (System.Exception e) { Plugin.V($"{name}: {e.Message}"); }
+        catch (System.Exception e) { Plugin.Verbose($"{name}: {e.Message}"); }
         return m;
     }
 
@@ -251,7 +251,7 @@ internal static class FxAssets {
         // A cached clip that Unity has destroyed compares equal to null and is loaded again.
         if (_clips.TryGetValue(name, out var c) && c != null) return c;
         c = Load<AudioClip>("audio/presents_" + name);
-        if (c == null) { Plugin.V($"No sound {name} in the bundle: a plain one."); c = PlainClip(name); }
+        if (c == null) { Plugin.Verbose($"No sound {name} in the bundle: a plain one."); c = PlainClip(name); }
         _clips[name] = c;
         return c;
     }

@@ -298,7 +298,7 @@ internal static class FxItems
 		}
 
 		if (now < r.Next) return;
-		bool movedBy;
+		bool moved;
 		switch (p.Kind)
 		{
 			case PresentKind.StockingFiller:
@@ -311,9 +311,9 @@ internal static class FxItems
 				Vector3 d = pos - r.LastPos;
 				// sqrMagnitude > 1 means the crate moved more than one unit since the last check,
 				// 1.7–3.1 s earlier. LastPos updates whether the crate is held or not.
-				movedBy = d.sqrMagnitude > 1f;
+				moved = d.sqrMagnitude > 1f;
 				r.LastPos = pos;
-				if (p.isHeld && movedBy)
+				if (p.isHeld && moved)
 					FxAudio.Play("shake_jingle", pos, 0.35f, 9f, FxRand.Any.Range(0.7f, 0.95f), 0f, p.transform, loop: false, missable: true);
 				break;
 			case PresentKind.KrampusBox:

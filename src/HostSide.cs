@@ -157,7 +157,7 @@ internal static class HostSide
 
         OutcomeHost.Prepare(ctx);
         p.HostOpenedAt = Time.realtimeSinceStartup;
-        Plugin.V($"{p.Kind} opened by player {player}: {ctx.Outcome}{(forced ? " (forced)" : "")}, hostile today {HostileToday}.");
+        Plugin.Verbose($"{p.Kind} opened by player {player}: {ctx.Outcome}{(forced ? " (forced)" : "")}, hostile today {HostileToday}.");
         // Sent after Prepare, so clients receive the outcome and position as Prepare left them.
         // Begin runs only after the result has gone out.
         Net.BroadcastResult(p, ctx.Outcome, ctx.Position, p.transform.rotation, player);

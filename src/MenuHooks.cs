@@ -10,7 +10,7 @@ using ModMenu;
 
 namespace Presents;
 
-// The Gifts tab.
+// The Presents tab.
 internal static class MenuHooks
 {
     const string Tab = "Presents";

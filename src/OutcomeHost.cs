@@ -64,7 +64,7 @@ namespace Presents {
             o.Plans = Enemies.Choose(o, o.Outcome == Outcome.H3 ? 2 : 1, o.Outcome == Outcome.H1);
             // With no plan the outcome is downgraded, so nothing claims enemies that won't come.
             if (o.Plans.Count == 0) {
-                Plugin.V($"{o.Outcome}: no enemy or spot qualifies, loot only.");
+                Plugin.Verbose($"{o.Outcome}: no enemy or spot qualifies, loot only.");
                 o.Outcome = Rules.Table.WithoutEnemies(o.Outcome);
             }
         }
@@ -150,7 +150,7 @@ namespace Presents {
                 foreach (Enemies.Plan plan in p.Enemies) {
                     // By the time this fires the opener may be standing where it's about to appear.
                     if (Enemies.Crowded(plan.At)) {
-                        Plugin.V($"{plan.Type.enemyName} stays away: someone is standing there.");
+                        Plugin.Verbose($"{plan.Type.enemyName} stays away: someone is standing there.");
                         continue;
                     }
                     Enemies.Spawn(plan, o.Position);

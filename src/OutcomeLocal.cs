@@ -308,14 +308,14 @@ internal static class OutcomeLocal
         bool keep = false;
         if (p != null)
         {
-            foreach (var hit in _buffs)
+            foreach (var buff in _buffs)
             {
-                if (hit.Info.Player != p)
+                if (buff.Info.Player != p)
                 {
                     continue;
                 }
 
-                var b = hit.Info.Buff;
+                var b = buff.Info.Buff;
                 if (b == Outcome.B2 || b == Outcome.B4)
                 {
                     keep = true;

@@ -43,7 +43,7 @@ public class Plugin : BaseUnityPlugin
         Log.LogInfo("Naughty or Nice 0.1.3 loaded.");
     }
 
-    internal static void V(string message)
+    internal static void Verbose(string message)
     {
         // Verbose-only logging, off unless the option is set.
         if (Options.Verbose)

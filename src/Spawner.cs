@@ -13,7 +13,7 @@ internal static class Spawner
     {
         var sor = StartOfRound.Instance;
         bool season = Options.YearRound || Plugin.Xmas.On;
-        if (!season) { Plugin.V("No presents: out of season (" + Plugin.Xmas.Why + ")."); return; }
+        if (!season) { Plugin.Verbose("No presents: out of season (" + Plugin.Xmas.Why + ")."); return; }
 
         var kinds = PresentRules.PlanDay(RoundManager.Instance.currentLevel.maxScrap,
             sor.randomMapSeed, Options.Weights, Options.AmountMultiplier, Options.MaxPerDay);

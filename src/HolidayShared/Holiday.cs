@@ -148,10 +148,10 @@ internal sealed class Holiday
             return;
         // True whenever the known/word pair changes, not only the first time. Each change is
         // logged once and repeats stay quiet.
-        bool first = !(_hostKnown == on.HasValue && _hostWord == (on ?? false));
+        bool changed = !(_hostKnown == on.HasValue && _hostWord == (on ?? false));
         _hostKnown = on.HasValue;
         _hostWord = on ?? false;
-        if (first)
+        if (changed)
             _log.LogInfo(_tag + ": Christmas " + (on ?? false ? "on" : "off") +
                          ", " + (on.HasValue ? "the host's word" : "the host sends no Christmas field") + ".");
         Refresh();
